@@ -1,0 +1,10 @@
+namespace ScnShot.App.Views;
+
+public enum RegionCaptureAction
+{
+    Edit,
+    Copy,
+    Pin,
+    Ocr,
+    Scroll
+}

@@ -1,0 +1,10 @@
+using SkiaSharp;
+
+namespace ScnShot.Core.Export;
+
+public enum ExportFormat
+{
+    Png,
+    Jpeg,
+    Webp,
+}

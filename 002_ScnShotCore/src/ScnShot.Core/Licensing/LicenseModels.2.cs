@@ -1,0 +1,9 @@
+namespace ScnShot.Core.Licensing;
+
+public enum LicenseTier
+{
+    Unlicensed,
+    Trial,
+    Lifetime,
+    Subscription,
+}

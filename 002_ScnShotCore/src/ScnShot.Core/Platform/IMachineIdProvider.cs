@@ -1,0 +1,6 @@
+namespace ScnShot.Core.Platform;
+
+public interface IMachineIdProvider
+{
+    string GetDeviceId();
+}

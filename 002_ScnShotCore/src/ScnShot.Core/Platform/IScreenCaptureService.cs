@@ -1,0 +1,9 @@
+using SkiaSharp;
+
+namespace ScnShot.Core.Platform;
+
+public interface IScreenCaptureService
+{
+    CapturedScreen CaptureVirtualScreen();
+    SKBitmap CaptureRegion(SKRectI virtualBounds);
+}

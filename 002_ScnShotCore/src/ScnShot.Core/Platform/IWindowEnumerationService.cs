@@ -1,0 +1,8 @@
+using SkiaSharp;
+
+namespace ScnShot.Core.Platform;
+
+public interface IWindowEnumerationService
+{
+    IReadOnlyList<SKRectI> GetVisibleWindowBounds();
+}

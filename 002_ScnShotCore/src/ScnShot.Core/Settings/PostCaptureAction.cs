@@ -1,0 +1,8 @@
+namespace ScnShot.Core.Settings;
+
+public enum PostCaptureAction
+{
+    OpenEditor,
+    AutoCopyAndOpenEditor,
+    AutoSaveAndOpenEditor,
+}
