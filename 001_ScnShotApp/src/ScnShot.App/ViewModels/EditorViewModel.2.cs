@@ -22,16 +22,17 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     private readonly EllipseTool _ellipseTool = new();
 
     // Named Arrows
-    private readonly ArrowTool _arrowTool = new(ArrowKind.SingleArrow, ToolType.Arrow);
+    private readonly ArrowTool _arrowTool = new(ArrowKind.Single, ToolType.Arrow);
 
     // Other annotation / basic tools
     private readonly SelectTool _selectTool = new();
     private readonly LineTool _lineTool = new();
-    private readonly FreehandTool _freehandTool = new(isMarker: false, thisToolType: ToolType.Freehand);
+    private readonly FreehandTool _freehandTool = new(isMarker: false, toolType: ToolType.Freehand);
     private readonly HighlightTool _highlightTool = new();
     private readonly BlurTool _blurTool = new();
     private readonly StepTool _stepTool = new();
     private readonly TextTool _textTool = new();
+    private readonly CropTool _cropTool = new();
 
     // Grouped tool state — remembers last active tool for each group
     private ToolType _lastDrawTool = ToolType.Arrow;
@@ -46,7 +47,7 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSelectToolSelected), nameof(IsArrowToolSelected), nameof(IsLineToolSelected),
         nameof(IsRectangleToolSelected), nameof(IsEllipseToolSelected), nameof(IsFreehandToolSelected),
-        nameof(IsHighlightToolSelected), nameof(IsBlurToolSelected), nameof(IsStepToolSelected), nameof(IsTextToolSelected),
+        nameof(IsHighlightToolSelected), nameof(IsBlurToolSelected), nameof(IsStepToolSelected), nameof(IsTextToolSelected), nameof(IsCropToolSelected),
         nameof(IsDrawGroupSelected), nameof(IsShapesGroupSelected), nameof(IsTextSizeMode),
         nameof(SizeSliderMinimum), nameof(SizeSliderMaximum), nameof(SizeSliderValue), nameof(SizeDisplayText))]
     private ToolType _selectedToolType = ToolType.Arrow;
@@ -161,25 +162,25 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
 
         BeautifyPresets =
         [
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.SoftSlate) { IsSelected = true },
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.TransparentChecker),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.White),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.DarkNavy),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.WarmPaper),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.BluePurpleGradient),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.PurpleGradient),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.GreenGradient)
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Slate) { IsSelected = true },
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Transparent),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.CleanWhite),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Midnight),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Peach),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Ocean),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Sunset),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Aurora)
         ];
 
         // ── Arrow group: Arrow, Double Arrow, Elbow Arrow, Line/Curve, Pen, Marker ──
         _drawTools = new Dictionary<ToolType, ITool>
         {
             [ToolType.Arrow] = _arrowTool,
-            [ToolType.DoubleArrow] = new ArrowTool(ArrowKind.DoubleArrow, ToolType.DoubleArrow),
-            [ToolType.ElbowArrow] = new ArrowTool(ArrowKind.ElbowArrow, ToolType.ElbowArrow),
+            [ToolType.DoubleArrow] = new ArrowTool(ArrowKind.Double, ToolType.DoubleArrow),
+            [ToolType.ElbowArrow] = new ArrowTool(ArrowKind.Elbow, ToolType.ElbowArrow),
             [ToolType.Line] = _lineTool,
             [ToolType.Freehand] = _freehandTool,
-            [ToolType.Marker] = new FreehandTool(isMarker: true, thisToolType: ToolType.Marker)
+            [ToolType.Marker] = new FreehandTool(isMarker: true, toolType: ToolType.Marker)
         };
 
         DrawTools =
@@ -397,6 +398,7 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     public bool IsBlurToolSelected => SelectedToolType == ToolType.Blur;
     public bool IsStepToolSelected => SelectedToolType == ToolType.Step;
     public bool IsTextToolSelected => SelectedToolType == ToolType.Text;
+    public bool IsCropToolSelected => SelectedToolType == ToolType.Crop;
 
     public bool IsDrawGroupSelected => SelectedToolType.IsDrawGroupTool();
     public bool IsShapesGroupSelected => SelectedToolType.IsShapeGroupTool();
@@ -849,6 +851,21 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     public void SelectTextTool()
     {
         SwitchTool(ToolType.Text, _textTool, "Text tool (T) — click on canvas to type (Ctrl+Enter to commit, Esc to cancel)");
+    }
+
+    [RelayCommand]
+    public void SelectCropTool()
+    {
+        SwitchTool(ToolType.Crop, _cropTool, "Crop tool — drag a region (drag handles outward to enlarge the canvas), Enter to apply, Esc to cancel");
+    }
+
+    [RelayCommand]
+    public void ApplyCrop()
+    {
+        if (!_cropTool.HasPendingCrop) return;
+        var cropRect = _cropTool.PendingCropRect;
+        _cropTool.Cancel();
+        CommitImageCrop(cropRect);
     }
 
     public void CommitImageCrop(SKRectI cropRect)
@@ -1358,13 +1375,13 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     {
         return new ToolContext(
             document: document,
-            currentStyleProvider: GetCurrentStrokeStyle,
-            commitAnnotation: CommitNewAnnotation,
-            requestInvalidation: RequestCanvasInvalidation,
-            commitMove: CommitMoveAnnotation,
+            styleProvider: GetCurrentStrokeStyle,
+            commitNewAnnotation: CommitNewAnnotation,
+            invalidateCanvas: RequestCanvasInvalidation,
+            commitMoveAnnotation: CommitMoveAnnotation,
             beginTextEdit: BeginTextEdit,
-            commitResize: CommitResizeAnnotation,
-            commitReshape: CommitReshapeEndpoint,
+            commitResizeAnnotation: CommitResizeAnnotation,
+            commitReshapeEndpoint: CommitReshapeEndpoint,
             commitResizeText: CommitResizeText);
     }
 

@@ -37,7 +37,7 @@ public sealed partial class BeautifyPresetViewModel : ObservableObject
         Preset = preset;
         (SKColor begin, SKColor end, string name) = BeautifySettings.GetPresetColors(preset);
         Name = name;
-        Brush = preset == BeautifyBackgroundPreset.White
+        Brush = preset == BeautifyBackgroundPreset.CleanWhite
             ? new SolidColorBrush(Color.FromRgb(100, 116, 139)) // subtle slate so white is visible
             : (IBrush)new LinearGradientBrush
             {

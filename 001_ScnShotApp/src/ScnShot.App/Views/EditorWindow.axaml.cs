@@ -43,6 +43,10 @@ public partial class EditorWindow : Window
             sizeSlider.AddHandler(Avalonia.Input.InputElement.KeyUpEvent, (_, _) => _viewModel?.CommitSizeSliderUndo(), Avalonia.Interactivity.RoutingStrategies.Bubble | Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: true);
         }
 
+        ApplyOptionTemplates("DrawOptionsList", DrawOptionsPanelTemplate(), DrawOptionTemplate());
+        ApplyOptionTemplates("ShapeOptionsList", ShapeOptionsPanelTemplate(), ShapeOptionTemplate());
+        ApplyOptionTemplates("SecondaryShapeOptionsList", SecondaryShapeOptionsPanelTemplate(), SecondaryShapeOptionTemplate());
+
         ActualThemeVariantChanged += (_, _) => UpdateThemeToggleLabel();
         UpdateThemeToggleLabel();
     }
@@ -241,6 +245,17 @@ public partial class EditorWindow : Window
 
                 case Avalonia.Input.Key.T:
                     _viewModel.SelectTextToolCommand.Execute(null);
+                    e.Handled = true;
+                    break;
+
+                case Avalonia.Input.Key.Enter:
+                    _viewModel.ApplyCropCommand.Execute(null);
+                    e.Handled = true;
+                    break;
+
+                case Avalonia.Input.Key.Escape:
+                    _viewModel.ActiveTool.Cancel();
+                    _viewModel.RequestCanvasInvalidation();
                     e.Handled = true;
                     break;
             }

@@ -454,7 +454,7 @@ public partial class RegionSelectorWindow : Window
 
                 // Double click anywhere on selection bounds confirms (quick open)
                 if (e.ClickCount >= 2 &&
-                    (handle == SelectionHandle.Body || selDip.Contains(pos)) &&
+                    (handle == SelectionHandle.Move || selDip.Contains(pos)) &&
                     SelectionGeometry.MeetsMinimumSize(_currentSelection, 3))
                 {
                     _onConfirmed(new RegionSelectionResult(_currentSelection, RegionCaptureAction.Edit));
@@ -660,7 +660,7 @@ public partial class RegionSelectorWindow : Window
             if (nearLeft && inVertSpan) return SelectionHandle.Left;
             if (nearRight && inVertSpan) return SelectionHandle.Right;
 
-            if (selDip.Contains(pt)) return SelectionHandle.Body;
+            if (selDip.Contains(pt)) return SelectionHandle.Move;
             return SelectionHandle.None;
         }
 
@@ -672,7 +672,7 @@ public partial class RegionSelectorWindow : Window
                 SelectionHandle.TopRight or SelectionHandle.BottomLeft => NeSwCursor,
                 SelectionHandle.Top or SelectionHandle.Bottom => NsCursor,
                 SelectionHandle.Left or SelectionHandle.Right => WeCursor,
-                SelectionHandle.Body => MoveCursor,
+                SelectionHandle.Move => MoveCursor,
                 _ => CrossCursor
             };
         }

@@ -34,7 +34,7 @@ public partial class ToastNotificationWindow : Window
     }
 
     /// <summary>Shows a toast, replacing any toast that is already visible.</summary>
-    public static void ShowToast(string title, string? detail = null, bool isWarning = false, int durationMs = 3000)
+    public static void ShowToast(string title, string? message = null, bool isError = false, int durationMs = 3000)
     {
         Dispatcher.UIThread.Post(() =>
         {
@@ -45,7 +45,7 @@ public partial class ToastNotificationWindow : Window
             }
 
             var toast = new ToastNotificationWindow();
-            toast.Configure(title, detail, isWarning);
+            toast.Configure(title, message, isError);
             _activeToast = toast;
 
             toast.Show();

@@ -352,7 +352,7 @@ public partial class App : Application
             OpenEditorWithDocument(document, capturedHistoryId);
 
             // Post-capture default action
-            if (_settings.DefaultPostCaptureAction == PostCaptureAction.CopyToClipboard)
+            if (_settings.DefaultPostCaptureAction == PostCaptureAction.AutoCopyAndOpenEditor)
             {
                 var ok = _exportService?.CopyToClipboard(document) == true;
                 if (ok)
@@ -363,7 +363,7 @@ public partial class App : Application
                         isError: false);
                 }
             }
-            else if (_settings.DefaultPostCaptureAction == PostCaptureAction.SaveToFile)
+            else if (_settings.DefaultPostCaptureAction == PostCaptureAction.AutoSaveAndOpenEditor)
             {
                 var savedPath = _exportService?.AutoSaveToDefaultFolder(document, _settings);
                 if (!string.IsNullOrWhiteSpace(savedPath))
@@ -432,7 +432,7 @@ public partial class App : Application
                 title: "✓ ScnShot Activated",
                 message: status.SummaryText,
                 isError: false,
-                displayMs: 3000);
+                durationMs: 3000);
 
             if (openEditorOnSuccess)
             {
@@ -503,7 +503,7 @@ public partial class App : Application
                 title: "🔤 Extracting text…",
                 message: "Running Windows OCR on selected region",
                 isError: false,
-                displayMs: 4000);
+                durationMs: 4000);
 
             string extractedText = await _ocrService.RecognizeTextAsync(document.Image);
             if (string.IsNullOrWhiteSpace(extractedText))
@@ -530,7 +530,7 @@ public partial class App : Application
                     title: $"✓ Copied {extractedText.Length} chars via OCR",
                     message: $"\"{preview}\"",
                     isError: false,
-                    displayMs: 3600);
+                    durationMs: 3600);
             }
             else
             {

@@ -34,6 +34,15 @@ public partial class EditorWindow : Window
     private FuncDataTemplate<object> SecondaryShapeOptionTemplate() =>
         new((_, _) => CreateOptionTile(OnShapeOptionClicked, bindFilledIcon: true, iconClass: "shapeIcon"));
 
+    private void ApplyOptionTemplates(string itemsControlName, FuncTemplate<Panel?> panelTemplate, FuncDataTemplate<object> itemTemplate)
+    {
+        if (this.FindControl<ItemsControl>(itemsControlName) is { } itemsControl)
+        {
+            itemsControl.ItemsPanel = panelTemplate;
+            itemsControl.ItemTemplate = itemTemplate;
+        }
+    }
+
     private static UniformGrid CreateOptionsGrid(int columns)
     {
         var grid = new UniformGrid();
@@ -45,17 +54,17 @@ public partial class EditorWindow : Window
     {
         var tile = new Button();
         tile.Classes.Add("shapeTile");
-        tile.BindClass("active", new Binding("IsActive"), null);
+        tile.BindClass("active", new Binding("IsSelected"), null);
         if (bindFilledIcon)
-            tile.BindClass("filledIcon", new Binding("IsFilled"), null);
+            tile.BindClass("filledIcon", new Binding("ShowFilledPreview"), null);
         tile.Click += onClick;
-        tile.Bind(ToolTip.TipProperty, new Binding("Label"));
+        tile.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
         var icon = new Path();
         tile.Content = icon;
         if (iconClass != null)
             icon.Classes.Add(iconClass);
-        icon.Bind(Path.DataProperty, new Binding("Icon"));
+        icon.Bind(Path.DataProperty, new Binding("IconGeometry"));
         icon.Width = 16;
         icon.Height = 16;
         // The icon follows the tile's foreground, so hover/active styling recolors it.

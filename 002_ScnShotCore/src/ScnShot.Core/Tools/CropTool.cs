@@ -1,5 +1,6 @@
 using System;
 using ScnShot.Core.Capturing;
+using ScnShot.Core.Model;
 using SkiaSharp;
 
 namespace ScnShot.Core.Tools;
@@ -125,13 +126,10 @@ public sealed class CropTool : ITool
             var deltaX = pixelX - _dragStartImage.X;
             var deltaY = pixelY - _dragStartImage.Y;
             
-            PendingCropRect = SelectionGeometry.ApplyHandleDrag(
-                _dragInitialRect,
-                _activeHandle,
-                deltaX,
-                deltaY,
-                _docWidth,
-                _docHeight);
+            // Edge and corner handles may reach outside the image to enlarge the canvas.
+            PendingCropRect = _activeHandle == SelectionHandle.Move
+                ? SelectionGeometry.ApplyHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY, _docWidth, _docHeight)
+                : SelectionGeometry.ApplyCanvasResizeHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY);
         }
 
         StateChanged?.Invoke();
@@ -160,13 +158,10 @@ public sealed class CropTool : ITool
             var deltaX = pixelX - _dragStartImage.X;
             var deltaY = pixelY - _dragStartImage.Y;
 
-            PendingCropRect = SelectionGeometry.ApplyHandleDrag(
-                _dragInitialRect,
-                _activeHandle,
-                deltaX,
-                deltaY,
-                _docWidth,
-                _docHeight);
+            // Edge and corner handles may reach outside the image to enlarge the canvas.
+            PendingCropRect = _activeHandle == SelectionHandle.Move
+                ? SelectionGeometry.ApplyHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY, _docWidth, _docHeight)
+                : SelectionGeometry.ApplyCanvasResizeHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY);
         }
 
         _dragMode = CropDragMode.None;

@@ -22,7 +22,7 @@ public sealed class RectangleTool : ITool
         var existingSelection = context.Document.SelectedAnnotation;
         if (existingSelection is IResizableRectAnnotation resizable)
         {
-            var hit = ResizableRectHelper.HitTestHandle(resizable.Rect, imagePoint, handleSizeInImagePixels: 8.0f);
+            var hit = ResizableRectHelper.HitTestHandle(resizable.Rect, imagePoint, tolerance: 8.0f);
             if (hit != SelectionHandle.None)
             {
                 _resizingAnnotation = existingSelection;

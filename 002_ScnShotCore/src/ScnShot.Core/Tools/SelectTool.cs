@@ -41,7 +41,7 @@ public sealed class SelectTool : ITool
         {
             if (existingSelection is IResizableRectAnnotation resizable)
             {
-                var hit = ResizableRectHelper.HitTestHandle(resizable.Rect, imagePoint, handleSizeInImagePixels: 8.0f);
+                var hit = ResizableRectHelper.HitTestHandle(resizable.Rect, imagePoint, tolerance: 8.0f);
                 if (hit != SelectionHandle.None)
                 {
                     _resizingRectAnnotation = existingSelection;
@@ -55,7 +55,7 @@ public sealed class SelectTool : ITool
             else if (existingSelection is IEndpointAnnotation endpoint)
             {
                 var currentControl = (existingSelection as ICurvableEndpointAnnotation)?.CurveHandlePoint;
-                var hit = EndpointHelper.HitTestHandle(endpoint.Start, endpoint.End, imagePoint, handleSizeInImagePixels: 9.0f, currentControl);
+                var hit = EndpointHelper.HitTestHandle(endpoint.Start, endpoint.End, imagePoint, tolerance: 9.0f, currentControl);
                 if (hit != EndpointHandle.None)
                 {
                     _reshapingEndpointAnnotation = existingSelection;
@@ -70,7 +70,7 @@ public sealed class SelectTool : ITool
             }
             else if (existingSelection is TextAnnotation textAnn)
             {
-                var cornerHit = textAnn.HitTestCornerHandle(imagePoint, handleSizeInImagePixels: 9.0f);
+                var cornerHit = textAnn.HitTestCornerHandle(imagePoint, tolerance: 9.0f);
                 if (cornerHit != SelectionHandle.None)
                 {
                     _resizingTextAnnotation = textAnn;

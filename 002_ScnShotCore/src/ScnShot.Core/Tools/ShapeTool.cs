@@ -29,7 +29,7 @@ public sealed class ShapeTool : ITool
         var existingSelection = context.Document.SelectedAnnotation;
         if (existingSelection is IResizableRectAnnotation resizable)
         {
-            var hit = ResizableRectHelper.HitTestHandle(resizable.Rect, imagePoint, handleSizeInImagePixels: 8.0f);
+            var hit = ResizableRectHelper.HitTestHandle(resizable.Rect, imagePoint, tolerance: 8.0f);
             if (hit != SelectionHandle.None)
             {
                 _resizingAnnotation = existingSelection;

@@ -12,7 +12,7 @@ public sealed class AppSettings
 
     public int ExportQuality { get; set; } = 92;
 
-    public PostCaptureAction DefaultPostCaptureAction { get; set; } = PostCaptureAction.Clipboard;
+    public PostCaptureAction DefaultPostCaptureAction { get; set; } = PostCaptureAction.AutoCopyAndOpenEditor;
 
     public BackupHotkeyPreset BackupHotkey { get; set; } = BackupHotkeyPreset.None;
 

@@ -8,9 +8,9 @@ public static class ToolTypeExtensions
     public static bool IsDrawGroupTool(this ToolType toolType) => toolType is
         ToolType.Arrow or
         ToolType.Line or
-        ToolType.Pen or
-        ToolType.Highlighter or
-        ToolType.CurvedArrow or
+        ToolType.Freehand or
+        ToolType.Marker or
+        ToolType.ElbowArrow or
         ToolType.DoubleArrow;
 
     public static bool IsShapeGroupTool(this ToolType toolType) => toolType is
