@@ -175,7 +175,7 @@ public partial class App : Application
             _licenseService = new OfflineLicenseService(
                 new WindowsMachineIdProvider(),
                 new WindowsDpapiTokenStore(),
-                "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE2Ho7QudbjLGFUjZeL5yyiFjSJf7B\nrDrg7BaHnKL2BIcsAiMTos9D6QCjtok6dN1NGq6wHrcOYA1vPVwT9gJ5nw==\n-----END PUBLIC KEY-----");
+                LicensePublicKey.Pem);
 
             _captureOrchestrator = new CaptureOrchestrator(
                 _screenCaptureService,

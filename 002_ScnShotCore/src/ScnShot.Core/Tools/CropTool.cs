@@ -126,10 +126,7 @@ public sealed class CropTool : ITool
             var deltaX = pixelX - _dragStartImage.X;
             var deltaY = pixelY - _dragStartImage.Y;
             
-            // Edge and corner handles may reach outside the image to enlarge the canvas.
-            PendingCropRect = _activeHandle == SelectionHandle.Move
-                ? SelectionGeometry.ApplyHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY, _docWidth, _docHeight)
-                : SelectionGeometry.ApplyCanvasResizeHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY);
+            PendingCropRect = DragActiveHandle(deltaX, deltaY);
         }
 
         StateChanged?.Invoke();
@@ -158,10 +155,7 @@ public sealed class CropTool : ITool
             var deltaX = pixelX - _dragStartImage.X;
             var deltaY = pixelY - _dragStartImage.Y;
 
-            // Edge and corner handles may reach outside the image to enlarge the canvas.
-            PendingCropRect = _activeHandle == SelectionHandle.Move
-                ? SelectionGeometry.ApplyHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY, _docWidth, _docHeight)
-                : SelectionGeometry.ApplyCanvasResizeHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY);
+            PendingCropRect = DragActiveHandle(deltaX, deltaY);
         }
 
         _dragMode = CropDragMode.None;
@@ -175,6 +169,24 @@ public sealed class CropTool : ITool
 
         StateChanged?.Invoke();
         context.InvalidateCanvas();
+    }
+
+    /// <summary>
+    /// Edge and corner handles may reach outside the image to enlarge the canvas; a rectangle that
+    /// already enlarges it moves freely, one inside the image stays inside it.
+    /// </summary>
+    private SKRectI DragActiveHandle(int deltaX, int deltaY)
+    {
+        if (_activeHandle != SelectionHandle.Move)
+        {
+            return SelectionGeometry.ApplyCanvasResizeHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY);
+        }
+
+        var insideImage = _dragInitialRect.Left >= 0 && _dragInitialRect.Top >= 0 &&
+            _dragInitialRect.Right <= _docWidth && _dragInitialRect.Bottom <= _docHeight;
+        return insideImage
+            ? SelectionGeometry.ApplyHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY, _docWidth, _docHeight)
+            : SKRectI.Create(_dragInitialRect.Left + deltaX, _dragInitialRect.Top + deltaY, _dragInitialRect.Width, _dragInitialRect.Height);
     }
 
     public void RenderPreview(SKCanvas canvas)
