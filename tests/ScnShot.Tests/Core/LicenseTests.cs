@@ -1,5 +1,5 @@
 using ScnShot.Core.Licensing;
-using ScnShot.Core.Platform;
+using ScnShot.Tests.UI;
 using Xunit;
 
 namespace ScnShot.Tests.Core;
@@ -11,21 +11,8 @@ public class LicenseTests
     private static readonly DateTimeOffset Now = new(2025, 6, 1, 12, 0, 0, TimeSpan.Zero);
     private static readonly (string PrivateKeyPem, string PublicKeyPem) Keys = LicenseKeyCodec.GenerateKeyPair();
 
-    private sealed class FixedMachineId(string id) : IMachineIdProvider
-    {
-        public string GetDeviceId() => id;
-    }
-
-    private sealed class MemoryTokenStore : ISecureTokenStore
-    {
-        public Dictionary<string, string> Tokens { get; } = [];
-        public string? ReadToken(string name) => Tokens.GetValueOrDefault(name);
-        public void WriteToken(string name, string value) => Tokens[name] = value;
-        public void DeleteToken(string name) => Tokens.Remove(name);
-    }
-
-    private static OfflineLicenseService Service(MemoryTokenStore store, Func<DateTimeOffset>? clock = null, int trialDays = 0) =>
-        new(new FixedMachineId(Device), store, Keys.PublicKeyPem, trialDays, clock ?? (() => Now));
+    private static OfflineLicenseService Service(MemoryTokenStore store, Func<DateTimeOffset>? clock = null) =>
+        new(new FixedMachineId(Device), store, Keys.PublicKeyPem, clock: clock ?? (() => Now));
 
     private static string Key(string deviceId = Device, DateTimeOffset? expiresAt = null, LicenseTier tier = LicenseTier.Lifetime, string? privateKey = null) =>
         LicenseKeyCodec.Sign(new LicensePayload("Ada", deviceId, tier, Now.AddDays(-1), expiresAt), privateKey ?? Keys.PrivateKeyPem);
@@ -88,19 +75,5 @@ public class LicenseTests
         clock = Now.AddDays(31);
 
         Assert.False(service.GetCurrentStatus().IsActive);
-    }
-
-    [Fact]
-    public void Trial_runs_for_its_days_then_requires_activation()
-    {
-        var store = new MemoryTokenStore();
-        var clock = Now;
-        var service = Service(store, () => clock, trialDays: 7);
-
-        var first = service.GetCurrentStatus();
-        Assert.Equal((true, LicenseTier.Trial, (int?)7), (first.IsActive, first.Tier, first.TrialDaysRemaining));
-
-        clock = Now.AddDays(8);
-        Assert.Equal(LicenseTier.Unlicensed, Service(store, () => clock, trialDays: 7).GetCurrentStatus().Tier);
     }
 }

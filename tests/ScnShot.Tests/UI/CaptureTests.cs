@@ -194,16 +194,21 @@ public sealed class CaptureTests : IDisposable
         Assert.Equal(1, _desktop.Captures);
     }
 
+    /// <summary>Selects a 200×160 region of a scrollable page and chooses Scroll.</summary>
+    private FakeDesktop StartScrollCapture(int pageHeight)
+    {
+        var desktop = new FakeDesktop(320, 240, pageHeight);
+        UseDesktop(desktop, new FixedWindows());
+        var selector = StartCapture();
+        Drag(selector, new Point(10, 20), new Point(210, 180));
+        Key(selector, Avalonia.Input.Key.S);
+        return desktop;
+    }
+
     [AvaloniaFact]
     public void ScrollingCaptureStitchesUntilThePageEnds()
     {
-        var desktop = new FakeDesktop(320, 240, pageHeight: 600);
-        UseDesktop(desktop, new FixedWindows());
-        AppHarness.Call("StartCaptureFlow", 0);
-        Assert.True(AppHarness.WaitFor(() => AppHarness.OpenedWindows.OfType<RegionSelectorWindow>().Any(w => w.IsVisible)));
-        var selector = AppHarness.Opened<RegionSelectorWindow>();
-        Drag(selector, new Point(10, 20), new Point(210, 180));
-        Key(selector, Avalonia.Input.Key.S);
+        var desktop = StartScrollCapture(pageHeight: 600);
 
         Assert.True(AppHarness.WaitFor(() => AppHarness.OpenedWindows.OfType<EditorWindow>().Any(), 20000));
         var image = Editor().Document.Image;
@@ -215,13 +220,7 @@ public sealed class CaptureTests : IDisposable
     [AvaloniaFact]
     public void EscapeOnTheProgressWindowStopsScrolling()
     {
-        var desktop = new FakeDesktop(320, 240, pageHeight: 2000);
-        UseDesktop(desktop, new FixedWindows());
-        AppHarness.Call("StartCaptureFlow", 0);
-        Assert.True(AppHarness.WaitFor(() => AppHarness.OpenedWindows.OfType<RegionSelectorWindow>().Any(w => w.IsVisible)));
-        var selector = AppHarness.Opened<RegionSelectorWindow>();
-        Drag(selector, new Point(10, 20), new Point(210, 180));
-        Key(selector, Avalonia.Input.Key.S);
+        var desktop = StartScrollCapture(pageHeight: 2000);
 
         Assert.True(AppHarness.WaitFor(() => desktop.ScrollCalls >= 2, 10000));
         Key(AppHarness.Opened<ScrollingProgressWindow>(), Avalonia.Input.Key.Escape);

@@ -134,11 +134,11 @@ public sealed class FakeStartup : IStartupService
 
 public sealed class MemoryTokenStore : ISecureTokenStore
 {
-    private readonly Dictionary<string, string> _tokens = [];
+    public Dictionary<string, string> Tokens { get; } = [];
 
-    public string? ReadToken(string name) => _tokens.GetValueOrDefault(name);
-    public void WriteToken(string name, string value) => _tokens[name] = value;
-    public void DeleteToken(string name) => _tokens.Remove(name);
+    public string? ReadToken(string name) => Tokens.GetValueOrDefault(name);
+    public void WriteToken(string name, string value) => Tokens[name] = value;
+    public void DeleteToken(string name) => Tokens.Remove(name);
 }
 
 public sealed class FixedMachineId(string deviceId) : IMachineIdProvider
