@@ -99,6 +99,9 @@ public sealed class CaptureTests : IDisposable
         var entry = Assert.Single(_history.GetEntries());
         Assert.Equal((100, 80), (entry.Width, entry.Height));
         Assert.False(selector.IsVisible);
+
+        Editor().ToolContext.CommitNewAnnotation(new ScnShot.Core.Model.StepAnnotation(new SKPoint(20, 20), 1, ScnShot.Core.Model.StrokeStyle.Default));
+        Assert.Single(_history.LoadDocument(entry.Id)!.Annotations);
     }
 
     private static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
