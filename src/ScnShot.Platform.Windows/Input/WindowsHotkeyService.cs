@@ -52,16 +52,9 @@ public sealed unsafe class WindowsHotkeyService : IHotkeyService
             ? HotkeyRegistrationMode.None
             : (HotkeyRegistrationMode)(int)SendMessage(_hwnd, WM_REGISTER_CAPTURE, IntPtr.Zero, IntPtr.Zero);
 
-        return mode switch
-        {
-            HotkeyRegistrationMode.NativeHotkey => new HotkeyRegistrationResult(mode),
-            HotkeyRegistrationMode.LowLevelHookFallback => new HotkeyRegistrationResult(
-                mode,
-                "Another program has registered PrintScreen; ScnShot is listening for the key through a keyboard hook instead."),
-            _ => new HotkeyRegistrationResult(
-                mode,
-                "ScnShot could not register the PrintScreen hotkey. Start captures from the tray icon instead."),
-        };
+        return mode == HotkeyRegistrationMode.None
+            ? new HotkeyRegistrationResult(mode, "ScnShot could not register the PrintScreen hotkey. Start captures from the tray icon instead.")
+            : new HotkeyRegistrationResult(mode);
     }
 
     public bool SetBackupHotkey(BackupHotkeyPreset preset)

@@ -51,11 +51,6 @@ public sealed class WindowsDpapiTokenStore : ISecureTokenStore
     private string GetPath(string name)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
-        if (Path.GetFileName(name) != name)
-        {
-            throw new ArgumentException("Token name must be a plain file name.", nameof(name));
-        }
-
         return Path.Combine(_directory, name);
     }
 }

@@ -17,12 +17,7 @@ public sealed class WindowsMachineIdProvider : IMachineIdProvider
     {
         using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-        var machineGuid = (key?.GetValue("MachineGuid") as string)?.Trim();
-        if (string.IsNullOrEmpty(machineGuid))
-        {
-            machineGuid = Environment.MachineName;
-        }
-
+        var machineGuid = (key?.GetValue("MachineGuid") as string)?.Trim() ?? string.Empty;
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(machineGuid));
         return LicenseKeyCodec.FormatDeviceIdFromHash(hash);
     }

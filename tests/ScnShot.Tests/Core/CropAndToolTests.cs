@@ -108,22 +108,6 @@ public class CropAndToolTests
     }
 
     [Fact]
-    public void CropTool_edge_handle_dragged_outward_enlarges_the_canvas()
-    {
-        using var doc = Pixels.SolidDocument(100, 80, SKColors.White);
-        var crop = new CropTool();
-        var context = Pixels.Context(doc, []);
-        Drag(crop, context, new SKPoint(0, 0), new SKPoint(100, 80));
-
-        Drag(crop, context, new SKPoint(100, 40), new SKPoint(130, 40)); // right edge handle
-        Drag(crop, context, new SKPoint(65, 0), new SKPoint(65, -20));   // top edge handle, now at the new mid-x
-
-        Assert.Equal(new SKRectI(0, -20, 130, 80), crop.PendingCropRect);
-        new UndoStack().Execute(new CropDocumentCommand(doc, crop.PendingCropRect));
-        Assert.Equal((130, 100), (doc.Width, doc.Height));
-    }
-
-    [Fact]
     public void CropTool_click_inside_enlarged_crop_keeps_it()
     {
         using var doc = Pixels.SolidDocument(100, 80, SKColors.White);

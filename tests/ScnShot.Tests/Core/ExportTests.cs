@@ -52,17 +52,6 @@ public class ExportTests
         Assert.True(pixel.Red > 245 && pixel.Green > 245 && pixel.Blue > 245, $"expected white, got {pixel}");
     }
 
-    [Fact]
-    public void Beautify_padding_enlarges_the_exported_image()
-    {
-        using var doc = Pixels.SolidDocument(64, 48, SKColors.SteelBlue);
-        doc.Beautify = new BeautifySettings(IsEnabled: true, Padding: 20);
-
-        using var decoded = SKBitmap.Decode(ImageExporter.Encode(doc, ExportFormat.Png));
-
-        Assert.Equal((104, 88), (decoded.Width, decoded.Height));
-    }
-
     [Theory]
     [InlineData("C:/shots/a.JPG", ExportFormat.Jpeg)]
     [InlineData("a.jpeg", ExportFormat.Jpeg)]

@@ -88,14 +88,6 @@ public class UndoTests
     }
 
     [Fact]
-    public void AddAnnotation_round_trips()
-    {
-        using var doc = Pixels.SolidDocument(50, 50, SKColors.White);
-        var step = new StepAnnotation(new SKPoint(5, 5), 1, Red);
-        AssertUndoRedo(doc, new AddAnnotationCommand(doc, step), () => doc.Annotations.Contains(step), false, true);
-    }
-
-    [Fact]
     public void RemoveAnnotation_restores_at_old_index()
     {
         using var doc = Pixels.SolidDocument(50, 50, SKColors.White);

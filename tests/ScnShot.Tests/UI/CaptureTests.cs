@@ -86,7 +86,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void DraggedRegionOpensInEditorAndHistory()
+    public void Dragged_region_opens_in_editor_and_history()
     {
         var selector = StartCapture();
         Drag(selector, new Point(20, 30), new Point(120, 110));
@@ -117,7 +117,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void CopyOcrAndPinActionsReachClipboardAndPinnedWindow()
+    public void Copy_Ocr_and_pin_actions_reach_clipboard_and_pinned_window()
     {
         var selector = StartCapture();
         Drag(selector, new Point(10, 10), new Point(60, 50));
@@ -141,7 +141,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void ClickingADetectedWindowSelectsItAndEscapeBringsTheEditorBack()
+    public void Clicking_a_detected_window_selects_it_and_Escape_brings_the_editor_back()
     {
         var selector = StartCapture();
         selector.MouseMove(new Point(250, 190));
@@ -161,7 +161,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void SelectionStaysOnTheFrozenScreenAndRespectsTheMinimumSize()
+    public void Selection_stays_on_the_frozen_screen_and_respects_the_minimum_size()
     {
         var selector = StartCapture();
         Drag(selector, new Point(100, 100), new Point(101, 101));
@@ -181,7 +181,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void DelayedCaptureCountsDownAndEscapeCancelsIt()
+    public void Delayed_capture_counts_down_and_Escape_cancels_it()
     {
         AppHarness.Call("StartCaptureFlow", 3);
         Assert.True(AppHarness.WaitFor(() => AppHarness.OpenedWindows.OfType<CountdownOverlayWindow>().Any(w => w.IsVisible)));
@@ -209,7 +209,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void ScrollingCaptureStitchesUntilThePageEnds()
+    public void Scrolling_capture_stitches_until_the_page_ends()
     {
         var desktop = StartScrollCapture(pageHeight: 600);
 
@@ -221,7 +221,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void EscapeOnTheProgressWindowStopsScrolling()
+    public void Escape_on_the_progress_window_stops_scrolling()
     {
         var desktop = StartScrollCapture(pageHeight: 2000);
 
@@ -233,7 +233,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void AfterCaptureSettingAutoCopiesOrAutoSaves()
+    public void After_capture_setting_auto_copies_or_auto_saves()
     {
         var onCaptured = AppHarness.Handler<Action<SKBitmap, RegionCaptureAction>>("OnRegionCaptured");
         AppHarness.Set("_settings", new AppSettings { DefaultPostCaptureAction = PostCaptureAction.AutoCopyAndOpenEditor });
@@ -255,7 +255,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void PinnedWindowChangesOpacityAndSizeCopiesOpensEditorAndCloses()
+    public void Pinned_window_changes_opacity_and_size_copies_opens_editor_and_closes()
     {
         var opened = 0;
         using var image = SKImage.FromBitmap(_desktop.CaptureRegion(new SKRectI(0, 0, 200, 100)));
@@ -279,7 +279,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void TrayStartHidesTheEditorAndEveryMenuItemReachesApp()
+    public void Tray_start_hides_the_editor_and_every_menu_item_reaches_App()
     {
         var startup = new FakeStartup();
         AppHarness.Set("_startupService", startup);
@@ -310,7 +310,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void HotkeyStartsACaptureAndARefusedHotkeyIsReported()
+    public void Hotkey_starts_a_capture_and_a_refused_hotkey_is_reported()
     {
         var hotkeys = new FakeHotkeys(new HotkeyRegistrationResult(HotkeyRegistrationMode.None, "PrintScreen is taken"));
         AppHarness.Set("_hotkeyService", hotkeys);
@@ -326,7 +326,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void SavingSettingsReRegistersTheBackupHotkeyAndWarnsWhenTaken()
+    public void Saving_settings_re_registers_the_backup_hotkey_and_warns_when_taken()
     {
         var hotkeys = new FakeHotkeys(new HotkeyRegistrationResult(HotkeyRegistrationMode.NativeHotkey), backupAvailable: false);
         AppHarness.Set("_hotkeyService", hotkeys);
@@ -345,7 +345,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void ActivationSignalBringsBackTheHiddenEditor()
+    public void Activation_signal_brings_back_the_hidden_editor()
     {
         AppHarness.Call("OpenEditorWithLatestOrStarter");
         var editor = AppHarness.Opened<EditorWindow>();
@@ -356,7 +356,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void EditorCopiesTheFlattenedCaptureAndItsOcrText()
+    public void Editor_copies_the_flattened_capture_and_its_Ocr_text()
     {
         AppHarness.Call("OpenEditorWithDocument", new ScnShot.Core.Model.CaptureDocument(_desktop.CaptureRegion(new SKRectI(0, 0, 60, 40))), null);
         var window = AppHarness.Opened<EditorWindow>();
@@ -376,7 +376,7 @@ public sealed class CaptureTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void LicenceGatesTheEditorAndCaptureUntilAKeyForThisDeviceIsActivated()
+    public void Licence_gates_the_editor_and_capture_until_a_key_for_this_device_is_activated()
     {
         var (privateKey, publicKey) = LicenseKeyCodec.GenerateKeyPair();
         var licence = new OfflineLicenseService(new FixedMachineId("ABCD-EFGH-JKLM"), new MemoryTokenStore(), publicKey);

@@ -248,6 +248,19 @@ public sealed class EditorTests
         Assert.Equal(120, text.Position.X, 1.0);
         Assert.Equal(80, text.Position.Y, 1.0);
         Assert.False(editor.Vm.IsTextEditorOpen);
+
+        // The size slider holds the text's 61 pt; selecting a 4 px arrow must not restyle it.
+        editor.Key(Key.A);
+        editor.Drag(100, 200, 300, 260);
+        var arrow = editor.Vm.Document.Annotations[^1];
+        editor.Key(Key.V);
+        editor.Click(125, 90);
+        Assert.Same(text, editor.Vm.Document.SelectedAnnotation);
+        editor.Window.FindControl<Slider>("SizeSlider")!.Value = 61;
+        Assert.Equal(61f, text.FontSize);
+        editor.Click(200, 230);
+        Assert.Same(arrow, editor.Vm.Document.SelectedAnnotation);
+        Assert.Equal(4f, arrow.Style.StrokeWidth);
     }
 
     [AvaloniaFact]
@@ -263,8 +276,11 @@ public sealed class EditorTests
             var vm = editor.Vm;
             Assert.Equal([newer.Id, older.Id], vm.HistoryItems.Select(i => i.Id));
 
+            vm.IsBeautifyEnabled = true;
             vm.SelectHistoryItemCommand.Execute(vm.HistoryItems[1]);
             Assert.Equal((320, 200), (vm.Document.Width, vm.Document.Height));
+            Dispatcher.UIThread.RunJobs();
+            Assert.DoesNotContain("active", editor.ButtonWith("✨ Beautify").Classes);
 
             vm.DeleteHistoryItemCommand.Execute(vm.HistoryItems.First(i => i.Id == newer.Id));
             Assert.Equal([older.Id], vm.HistoryItems.Select(i => i.Id));

@@ -81,13 +81,8 @@ public sealed class RecordingClipboard : IClipboardService
 
 public sealed class FakeOcr(string text) : IOcrService
 {
-    public SKSizeI? LastSize { get; private set; }
-
-    public Task<string> RecognizeTextAsync(SKBitmap bitmap, CancellationToken cancellationToken = default)
-    {
-        LastSize = new SKSizeI(bitmap.Width, bitmap.Height);
-        return Task.FromResult(text);
-    }
+    public Task<string> RecognizeTextAsync(SKBitmap bitmap, CancellationToken cancellationToken = default) =>
+        Task.FromResult(text);
 }
 
 public sealed class FixedWindows(params SKRectI[] windows) : IWindowEnumerationService

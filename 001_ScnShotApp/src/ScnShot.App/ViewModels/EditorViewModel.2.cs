@@ -162,12 +162,12 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
 
         BeautifyPresets =
         [
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Slate) { IsSelected = true },
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Slate),
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.Transparent),
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.CleanWhite),
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.Midnight),
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.Peach),
-            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Ocean),
+            new BeautifyPresetViewModel(BeautifyBackgroundPreset.Ocean) { IsSelected = true },
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.Sunset),
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.Aurora)
         ];
@@ -1111,10 +1111,11 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(DimensionsText));
         OnPropertyChanged(nameof(HasSelectedAnnotation));
         OnPropertyChanged(nameof(IsTextSizeMode));
-        OnPropertyChanged(nameof(SizeSliderMinimum));
-        OnPropertyChanged(nameof(SizeSliderMaximum));
-        OnPropertyChanged(nameof(SizeSliderValue));
-        OnPropertyChanged(nameof(SizeDisplayText));
+        NotifySizeSliderChanged();
+        OnPropertyChanged(nameof(IsBeautifyEnabled));
+        OnPropertyChanged(nameof(BeautifyPadding));
+        OnPropertyChanged(nameof(BeautifyCornerRadius));
+        OnPropertyChanged(nameof(BeautifyShadowBlur));
         DeleteSelectedCommand.NotifyCanExecuteChanged();
 
         DocumentSwapped?.Invoke();
@@ -1621,16 +1622,30 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
             }
 
             OnPropertyChanged(nameof(IsTextSizeMode));
-            OnPropertyChanged(nameof(SizeSliderMinimum));
-            OnPropertyChanged(nameof(SizeSliderMaximum));
-            OnPropertyChanged(nameof(SizeSliderValue));
-            OnPropertyChanged(nameof(SizeDisplayText));
+            NotifySizeSliderChanged();
         }
 
         OnPropertyChanged(nameof(DimensionsText));
         OnPropertyChanged(nameof(HasSelectedAnnotation));
         DeleteSelectedCommand.NotifyCanExecuteChanged();
         RequestCanvasInvalidation();
+    }
+
+    private void NotifySizeSliderChanged()
+    {
+        // A new range coerces the slider; its write-back must not restyle the selection.
+        _isSyncingFromSelection = true;
+        try
+        {
+            OnPropertyChanged(nameof(SizeSliderMinimum));
+            OnPropertyChanged(nameof(SizeSliderMaximum));
+            OnPropertyChanged(nameof(SizeSliderValue));
+            OnPropertyChanged(nameof(SizeDisplayText));
+        }
+        finally
+        {
+            _isSyncingFromSelection = false;
+        }
     }
 
     private void OnUndoStackStateChanged(object? sender, EventArgs e)
