@@ -117,6 +117,12 @@ public static class SelectionGeometry
         return rect.Width >= minSize && rect.Height >= minSize;
     }
 
+    /// <summary>True when the rectangle lies inside an image of the given size (a crop, not a canvas enlargement).</summary>
+    public static bool IsInsideImage(SKRectI rect, int imageWidth, int imageHeight)
+    {
+        return rect.Left >= 0 && rect.Top >= 0 && rect.Right <= imageWidth && rect.Bottom <= imageHeight;
+    }
+
     public static SKBitmap Crop(SKBitmap source, SKRectI selection)
     {
         ArgumentNullException.ThrowIfNull(source);

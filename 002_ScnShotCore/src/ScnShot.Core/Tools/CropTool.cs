@@ -182,9 +182,7 @@ public sealed class CropTool : ITool
             return SelectionGeometry.ApplyCanvasResizeHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY);
         }
 
-        var insideImage = _dragInitialRect.Left >= 0 && _dragInitialRect.Top >= 0 &&
-            _dragInitialRect.Right <= _docWidth && _dragInitialRect.Bottom <= _docHeight;
-        return insideImage
+        return SelectionGeometry.IsInsideImage(_dragInitialRect, _docWidth, _docHeight)
             ? SelectionGeometry.ApplyHandleDrag(_dragInitialRect, _activeHandle, deltaX, deltaY, _docWidth, _docHeight)
             : SKRectI.Create(_dragInitialRect.Left + deltaX, _dragInitialRect.Top + deltaY, _dragInitialRect.Width, _dragInitialRect.Height);
     }

@@ -288,7 +288,7 @@ public sealed class CropDocumentCommand : DocumentCommand
     private SKBitmap? _newImage;
 
     public CropDocumentCommand(CaptureDocument document, SKRectI cropRect)
-        : base(document, IsInside(document, cropRect) ? "Crop image" : "Resize canvas")
+        : base(document, SelectionGeometry.IsInsideImage(cropRect, document.Width, document.Height) ? "Crop image" : "Resize canvas")
     {
         _cropRect = cropRect;
         _oldImage = document.Image;
@@ -298,7 +298,7 @@ public sealed class CropDocumentCommand : DocumentCommand
     {
         if (redo)
         {
-            _newImage ??= IsInside(Document, _cropRect)
+            _newImage ??= SelectionGeometry.IsInsideImage(_cropRect, Document.Width, Document.Height)
                 ? SelectionGeometry.Crop(_oldImage, _cropRect)
                 : SelectionGeometry.ResizeCanvas(_oldImage, _cropRect);
             Document.ApplyImageReplacement(_newImage, new SKPoint(-_cropRect.Left, -_cropRect.Top));
@@ -308,7 +308,4 @@ public sealed class CropDocumentCommand : DocumentCommand
             Document.ApplyImageReplacement(_oldImage, new SKPoint(_cropRect.Left, _cropRect.Top));
         }
     }
-
-    private static bool IsInside(CaptureDocument document, SKRectI rect) =>
-        rect.Left >= 0 && rect.Top >= 0 && rect.Right <= document.Width && rect.Bottom <= document.Height;
 }
