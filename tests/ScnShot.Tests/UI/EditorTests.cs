@@ -276,11 +276,12 @@ public sealed class EditorTests
             var vm = editor.Vm;
             Assert.Equal([newer.Id, older.Id], vm.HistoryItems.Select(i => i.Id));
 
-            vm.IsBeautifyEnabled = true;
+            vm.SelectBeautifyPresetCommand.Execute(vm.BeautifyPresets.First(p => p.Preset == BeautifyBackgroundPreset.Sunset));
             vm.SelectHistoryItemCommand.Execute(vm.HistoryItems[1]);
             Assert.Equal((320, 200), (vm.Document.Width, vm.Document.Height));
             Dispatcher.UIThread.RunJobs();
             Assert.DoesNotContain("active", editor.ButtonWith("✨ Beautify").Classes);
+            Assert.Equal([BeautifyBackgroundPreset.Ocean], vm.BeautifyPresets.Where(p => p.IsSelected).Select(p => p.Preset));
 
             vm.DeleteHistoryItemCommand.Execute(vm.HistoryItems.First(i => i.Id == newer.Id));
             Assert.Equal([older.Id], vm.HistoryItems.Select(i => i.Id));

@@ -1116,6 +1116,10 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(BeautifyPadding));
         OnPropertyChanged(nameof(BeautifyCornerRadius));
         OnPropertyChanged(nameof(BeautifyShadowBlur));
+        foreach (var preset in BeautifyPresets)
+        {
+            preset.IsSelected = preset.Preset == Document.Beautify.Preset;
+        }
         DeleteSelectedCommand.NotifyCanExecuteChanged();
 
         DocumentSwapped?.Invoke();
