@@ -155,6 +155,19 @@ public sealed class EditorTests
         editor.Key(Key.V);
         editor.Click(150, 125);
         Assert.Same(annotations[0], editor.Vm.Document.SelectedAnnotation);
+
+        // Picking Highlight or Marker turns the red swatch yellow for the new tool, not the selected arrow.
+        var lastEdit = editor.Vm.UndoStack.NextUndoDescription;
+        editor.Key(Key.H);
+        Assert.Equal(new SKColor(239, 68, 68), annotations[0].Style.Color);
+        editor.Key(Key.V);
+        editor.Click(150, 125);
+        editor.Vm.SelectDrawTool(ScnShot.Core.Tools.ToolType.Marker);
+        Assert.Equal(new SKColor(239, 68, 68), annotations[0].Style.Color);
+        Assert.Equal(lastEdit, editor.Vm.UndoStack.NextUndoDescription);
+
+        editor.Key(Key.V);
+        editor.Click(150, 125);
         editor.Key(Key.Delete);
         Assert.Empty(annotations);
     }

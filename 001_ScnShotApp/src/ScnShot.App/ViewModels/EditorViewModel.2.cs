@@ -640,19 +640,6 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
             tool = _arrowTool;
         }
 
-        // Auto-switch to Yellow marker color when Marker tool is selected for visibility
-        if (toolType == ToolType.Marker)
-        {
-            if (SelectedColor == new SKColor(239, 68, 68)) // Default Red selected
-            {
-                var yellowSwatch = ColorSwatches.FirstOrDefault(s => s.Name == "Yellow");
-                if (yellowSwatch != null)
-                {
-                    SelectColorSwatch(yellowSwatch);
-                }
-            }
-        }
-
         _lastDrawTool = toolType;
 
         foreach (var opt in DrawTools)
@@ -677,6 +664,20 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
             _ => activeOption.Tooltip + " — drag on canvas to draw"
         };
         SwitchTool(toolType, tool, statusMsg);
+
+        // Auto-switch to Yellow marker color when Marker tool is selected for visibility
+        if (toolType == ToolType.Marker)
+        {
+            if (SelectedColor == new SKColor(239, 68, 68)) // Default Red selected
+            {
+                var yellowSwatch = ColorSwatches.FirstOrDefault(s => s.Name == "Yellow");
+                if (yellowSwatch != null)
+                {
+                    SelectColorSwatch(yellowSwatch);
+                    StatusText = statusMsg;
+                }
+            }
+        }
     }
 
     private void ApplyDashStyle(StrokeDashStyle dashStyle)
@@ -822,6 +823,9 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     [RelayCommand]
     public void SelectHighlightTool()
     {
+        const string statusMsg = "Highlight tool (H) — drag on canvas to highlight an area, or drag handles to resize";
+        SwitchTool(ToolType.Highlight, _highlightTool, statusMsg);
+
         // Auto-switch to Yellow marker color when Highlighter tool is selected for visibility
         if (SelectedColor == new SKColor(239, 68, 68)) // Default Red selected
         {
@@ -829,9 +833,9 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
             if (yellowSwatch != null)
             {
                 SelectColorSwatch(yellowSwatch);
+                StatusText = statusMsg;
             }
         }
-        SwitchTool(ToolType.Highlight, _highlightTool, "Highlight tool (H) — drag on canvas to highlight an area, or drag handles to resize");
     }
 
     [RelayCommand]
