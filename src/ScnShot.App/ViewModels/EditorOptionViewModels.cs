@@ -78,7 +78,7 @@ public sealed partial class StrokeWidthViewModel : ObservableObject
 }
 
 /// <summary>
-/// A selectable drawing shape choice for the right-panel Shapes flyout.
+/// A selectable tool choice (icon tile) in the Draw and Shapes flyouts of the toolbar.
 /// </summary>
 public sealed partial class ShapeOptionViewModel : ObservableObject
 {
@@ -96,9 +96,9 @@ public sealed partial class ShapeOptionViewModel : ObservableObject
     public string Name { get; }
     public string Tooltip { get; }
     public Geometry IconGeometry { get; }
-    /// <summary>True for closed shapes that respect the Line/Fill style selector (Square/Ellipse/Triangle/Diamond).</summary>
+    /// <summary>True for closed shapes that respect the Line/Fill style selector (all basic shapes and Speech Bubble).</summary>
     public bool IsClosedFillable { get; }
-    /// <summary>True only for the Callout tool, which always draws an outline + filled fill (no Line/Fill choice).</summary>
+    /// <summary>True for the callout-group entries (Speech Bubble, Checkmark, Cross, Curly Brace).</summary>
     public bool IsCallout { get; }
 
     [ObservableProperty]

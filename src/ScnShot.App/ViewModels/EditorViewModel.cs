@@ -172,7 +172,7 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
             new BeautifyPresetViewModel(BeautifyBackgroundPreset.Aurora)
         ];
 
-        // ── Arrow group: Arrow, Double Arrow, Elbow Arrow, Line/Curve, Pen, Marker ──
+        // ── Draw group: Arrow, Double Arrow, Elbow Arrow, Line/Curve, Pen, Marker ──
         _drawTools = new Dictionary<ToolType, ITool>
         {
             [ToolType.Arrow] = _arrowTool,
@@ -885,8 +885,7 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
 
         bool isExpansion = cropRect.Left < 0 || cropRect.Top < 0 || cropRect.Right > Document.Width || cropRect.Bottom > Document.Height;
 
-        var command = new CropDocumentCommand(Document, cropRect);
-        UndoStack.Execute(command);
+        UndoStack.Execute(new CropDocumentCommand(Document, cropRect));
 
         // Auto-fit the larger/smaller canvas to the window to prevent broken 0x0 viewport and recover scrolling
         FitToWindowRequested?.Invoke();
@@ -1288,7 +1287,7 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
         else if (!string.IsNullOrWhiteSpace(cleaned))
         {
             var currentStyle = GetCurrentStrokeStyle();
-            var textAnn = new TextAnnotation(_editingImagePoint, cleaned, currentStyle, SelectedFontSize, "Segoe UI");
+            var textAnn = new TextAnnotation(_editingImagePoint, cleaned, currentStyle, SelectedFontSize, TextAnnotation.DefaultFontFamily);
             UndoStack.Execute(new AddAnnotationCommand(Document, textAnn));
             ActivateSelectAfterPlacement($"Added Text ({Document.Annotations.Count} total) — drag corners to resize or move");
         }
@@ -1404,8 +1403,7 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
 
         if (_historyStore != null)
         {
-            var entries = _historyStore.GetEntries();
-            foreach (var entry in entries)
+            foreach (var entry in _historyStore.GetEntries())
             {
                 bool isCurrent = string.Equals(entry.Id, _currentHistoryId, StringComparison.Ordinal);
                 HistoryItems.Add(new HistoryItemViewModel(entry, isCurrent));
@@ -1467,15 +1465,13 @@ public sealed partial class EditorViewModel : ObservableObject, IDisposable
     private void CommitMoveAnnotation(Annotation annotation, SKPoint totalDelta)
     {
         UndoStack.PushExecuted(new MoveAnnotationCommand(Document, annotation, totalDelta));
-        string typeName = GetAnnotationDisplayName(annotation);
-        StatusText = $"Moved {typeName}";
+        StatusText = $"Moved {GetAnnotationDisplayName(annotation)}";
     }
 
     private void CommitResizeAnnotation(Annotation annotation, SKRect oldRect, SKRect newRect)
     {
         UndoStack.PushExecuted(new ResizeRectAnnotationCommand(Document, annotation, oldRect, newRect));
-        string typeName = GetAnnotationDisplayName(annotation);
-        StatusText = $"Resized {typeName} ({Math.Round(newRect.Width)} × {Math.Round(newRect.Height)} px)";
+        StatusText = $"Resized {GetAnnotationDisplayName(annotation)} ({Math.Round(newRect.Width)} × {Math.Round(newRect.Height)} px)";
     }
 
     private void CommitReshapeEndpoint(

@@ -7,7 +7,7 @@ using ScnShot.Core.History;
 namespace ScnShot.App.ViewModels;
 
 /// <summary>
-/// Single captures library card: thumbnail + metadata for the left-side history panel.
+/// Single captures library card: thumbnail + metadata for the Recent captures tray at the bottom of the editor.
 /// The thumbnail <see cref="Bitmap"/> is owned by this ViewModel and must be disposed when the
 /// card is removed (cleared/deleted) or the library is replaced.
 /// </summary>
