@@ -98,7 +98,7 @@ public partial class App : Application
             _activateEvent = new EventWaitHandle(
                 false,
                 EventResetMode.AutoReset,
-                "Local\\ScnShot.Activate");
+                Program.ActivateEventName);
 
             _activateWaitRegistration = ThreadPool.RegisterWaitForSingleObject(
                 _activateEvent,
@@ -354,8 +354,7 @@ public partial class App : Application
             // Post-capture default action
             if (_settings.DefaultPostCaptureAction == PostCaptureAction.AutoCopyAndOpenEditor)
             {
-                var ok = _exportService?.CopyToClipboard(document) == true;
-                if (ok)
+                if (_exportService?.CopyToClipboard(document) == true)
                 {
                     ToastNotificationWindow.ShowToast(
                         title: "✓ Auto-copied to clipboard",

@@ -12,7 +12,7 @@ namespace ScnShot.App.Services;
 
 /// <summary>
 /// Coordinates transparent region capture: native full-virtual "freeze", cropping to the
-/// selection rectangle, and handing the cropped bitmap to MainWindow for editor display.
+/// selection rectangle, and handing the cropped bitmap and the chosen action to the onRegionCaptured callback.
 /// </summary>
 public sealed class CaptureOrchestrator
 {
@@ -189,7 +189,7 @@ public sealed class CaptureOrchestrator
                 new SKPointI(Math.Max(virtualRegion.Left + 8, virtualRegion.Right - rightX), scrollY),
             };
 
-            // Inching :: a tiny region (e.g. a small inner scrollbox) can turn one wheel notch into
+            // A tiny region (e.g. a small inner scrollbox) can turn one wheel notch into
             // more movement than the whole region height, which the stitcher then reports as a gap.
             // Start gentler the smaller the region is, then only shrink further if we keep getting
             // "can't find enough overlap" results at the gentler speed.
@@ -240,7 +240,7 @@ public sealed class CaptureOrchestrator
                 var scrollDelta = ScrollingStitcher.FindVerticalScrollDelta(
                     frames[^1], nextFrame);
 
-                // Inching :: an animated/smooth-scrolling target may still be mid-animation when the
+                // An animated/smooth-scrolling target may still be mid-animation when the
                 // grab happens, even after the settle delay above. One quick re-grab catches it once
                 // the animation completes.
                 if (scrollDelta <= 0 && !stopRequested)

@@ -49,8 +49,7 @@ public sealed class TrayIconService : IDisposable
 
         _trayIcon.Clicked += (_, _) => OnCaptureRequested();
 
-        var trayIcons = new TrayIcons { _trayIcon };
-        TrayIcon.SetIcons(app, trayIcons);
+        TrayIcon.SetIcons(app, new TrayIcons { _trayIcon });
 
         AppLogger.Info("Avalonia cross-platform tray icon initialized.");
     }

@@ -14,7 +14,7 @@ namespace ScnShot.App.Views;
 
 public partial class EditorWindow : Window
 {
-    // Pen options: three tiles per row.
+    // Draw options: three tiles per row.
     private static FuncTemplate<Panel?> DrawOptionsPanelTemplate() =>
         new(() => CreateOptionsGrid(3));
 

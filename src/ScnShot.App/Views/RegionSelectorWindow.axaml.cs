@@ -157,8 +157,8 @@ public partial class RegionSelectorWindow : Window
         private static readonly IPen ToolbarBorderPen = new Pen(new SolidColorBrush(Color.FromArgb(160, 51, 65, 85)), 1.0);
         private static readonly IBrush ConfirmButtonBrush = new SolidColorBrush(Color.FromRgb(14, 165, 233));
         private static readonly IBrush ConfirmButtonHoverBrush = new SolidColorBrush(Color.FromRgb(56, 189, 248));
-        private static readonly IBrush CancelButtonBrush = new SolidColorBrush(Color.FromRgb(51, 65, 85));
-        private static readonly IBrush CancelButtonHoverBrush = new SolidColorBrush(Color.FromRgb(71, 85, 105));
+        private static readonly IBrush SecondaryButtonBrush = new SolidColorBrush(Color.FromRgb(51, 65, 85));
+        private static readonly IBrush SecondaryButtonHoverBrush = new SolidColorBrush(Color.FromRgb(71, 85, 105));
 
         private static readonly Cursor CrossCursor = new(StandardCursorType.Cross);
         private static readonly Cursor MoveCursor = new(StandardCursorType.SizeAll);
@@ -236,7 +236,7 @@ public partial class RegionSelectorWindow : Window
                 return true;
             }
 
-            if (_hasSelection && SelectionGeometry.MeetsMinimumSize(_currentSelection, 3))
+            if (_hasSelection && SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
             {
                 if (e.Key == Key.Enter)
                 {
@@ -331,7 +331,7 @@ public partial class RegionSelectorWindow : Window
 
                 DrawDimensionBadge(context, bounds, selDip, label);
 
-                if (_dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection, 3))
+                if (_dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
                 {
                     DrawActionToolbar(context, bounds, selDip);
                     return;
@@ -412,7 +412,7 @@ public partial class RegionSelectorWindow : Window
             _cursorDip = pos;
 
             // Toolbar buttons
-            if (_hasSelection && _dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection, 3))
+            if (_hasSelection && _dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
             {
                 if (_confirmButtonDipRect.Contains(pos))
                 {
@@ -455,7 +455,7 @@ public partial class RegionSelectorWindow : Window
                 // Double click anywhere on selection bounds confirms (quick open)
                 if (e.ClickCount >= 2 &&
                     (handle == SelectionHandle.Move || selDip.Contains(pos)) &&
-                    SelectionGeometry.MeetsMinimumSize(_currentSelection, 3))
+                    SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
                 {
                     _onConfirmed(new RegionSelectionResult(_currentSelection, RegionCaptureAction.Edit));
                     return;
@@ -587,9 +587,9 @@ public partial class RegionSelectorWindow : Window
             _activeHandle = SelectionHandle.None;
             e.Pointer.Capture(null);
 
-            if (!SelectionGeometry.MeetsMinimumSize(_currentSelection, 3))
+            if (!SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
             {
-                if (_hoveredWindow is SKRectI hoverWin && SelectionGeometry.MeetsMinimumSize(hoverWin, 3))
+                if (_hoveredWindow is SKRectI hoverWin && SelectionGeometry.MeetsMinimumSize(hoverWin, SelectionGeometry.DefaultMinimumSelectionSize))
                 {
                     _currentSelection = hoverWin;
                     _hasSelection = true;
@@ -706,7 +706,7 @@ public partial class RegionSelectorWindow : Window
             double midX = sel.Left + sel.Width / 2.0;
             double midY = sel.Top + sel.Height / 2.0;
 
-            Point[] corners = new[]
+            Point[] handleCenters = new[]
             {
                 sel.TopLeft,
                 new Point(midX, sel.Top),
@@ -718,7 +718,7 @@ public partial class RegionSelectorWindow : Window
                 new Point(sel.Left, midY)
             };
 
-            foreach (Point pt in corners)
+            foreach (Point pt in handleCenters)
             {
                 Rect rect = new(pt.X - handleSize / 2.0, pt.Y - handleSize / 2.0, handleSize, handleSize);
                 context.DrawRectangle(HandleFillBrush, HandleBorderPen, rect);
@@ -809,15 +809,15 @@ public partial class RegionSelectorWindow : Window
             DrawToolbarButton(context, _confirmButtonDipRect, confirmText,
                 _isHoveringConfirm ? ConfirmButtonHoverBrush : ConfirmButtonBrush, 10, 6);
             DrawToolbarButton(context, _copyButtonDipRect, copyText,
-                _isHoveringCopy ? CancelButtonHoverBrush : CancelButtonBrush, 10, 6);
+                _isHoveringCopy ? SecondaryButtonHoverBrush : SecondaryButtonBrush, 10, 6);
             DrawToolbarButton(context, _pinButtonDipRect, pinText,
-                _isHoveringPin ? CancelButtonHoverBrush : CancelButtonBrush, 10, 6);
+                _isHoveringPin ? SecondaryButtonHoverBrush : SecondaryButtonBrush, 10, 6);
             DrawToolbarButton(context, _ocrButtonDipRect, ocrText,
-                _isHoveringOcr ? CancelButtonHoverBrush : CancelButtonBrush, 10, 6);
+                _isHoveringOcr ? SecondaryButtonHoverBrush : SecondaryButtonBrush, 10, 6);
             DrawToolbarButton(context, _scrollButtonDipRect, scrollText,
-                _isHoveringScroll ? CancelButtonHoverBrush : CancelButtonBrush, 10, 6);
+                _isHoveringScroll ? SecondaryButtonHoverBrush : SecondaryButtonBrush, 10, 6);
             DrawToolbarButton(context, _cancelButtonDipRect, cancelText,
-                _isHoveringCancel ? CancelButtonHoverBrush : CancelButtonBrush, 10, 6);
+                _isHoveringCancel ? SecondaryButtonHoverBrush : SecondaryButtonBrush, 10, 6);
         }
 
         private static void DrawToolbarButton(DrawingContext context, Rect rect, FormattedText label, IBrush fill, double padX, double padY)

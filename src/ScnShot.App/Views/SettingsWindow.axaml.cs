@@ -133,8 +133,7 @@ public partial class SettingsWindow : Window
 
     private async void OnBrowseFolderClicked(object? sender, RoutedEventArgs e)
     {
-        var storageProvider = StorageProvider;
-        var folders = await storageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
         {
             Title = "Choose Default Save Folder",
             AllowMultiple = false,
