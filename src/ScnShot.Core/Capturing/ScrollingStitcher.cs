@@ -35,9 +35,9 @@ public static class ScrollingStitcher
             return true;
         }
 
-        var padX = Math.Clamp((int)(width * 0.08), 2, Math.Max(2, width / 5));
+        var padLeft = Math.Clamp((int)(width * 0.08), 2, Math.Max(2, width / 5));
         var padRight = Math.Clamp((int)(width * 0.12), 2, Math.Max(2, width / 4));
-        var startX = padX;
+        var startX = padLeft;
         var endX = Math.Max(startX + 4, width - padRight);
         var cols = Math.Min(SignatureColumns, endX - startX);
 
@@ -172,9 +172,9 @@ public static class ScrollingStitcher
             return default;
         }
 
-        var padX = Math.Clamp((int)(width * 0.08), 2, Math.Max(2, width / 5));
+        var padLeft = Math.Clamp((int)(width * 0.08), 2, Math.Max(2, width / 5));
         var padRight = Math.Clamp((int)(width * 0.12), 2, Math.Max(2, width / 4));
-        var startX = padX;
+        var startX = padLeft;
         var endX = Math.Max(startX + 4, width - padRight);
         var cols = Math.Min(SignatureColumns, endX - startX);
 
@@ -209,11 +209,11 @@ public static class ScrollingStitcher
             return default;
         }
 
-        var candidateCols = BuildActiveColumnMask(prevSig, currSig, cols, scrollTop, scrollHeight, out var hasMaskedColumns);
+        var activeCols = BuildActiveColumnMask(prevSig, currSig, cols, scrollTop, scrollHeight, out var hasMaskedColumns);
         if (hasMaskedColumns)
         {
-            RecomputeActiveRowEdges(prevSig, cols, candidateCols, prevEdge);
-            RecomputeActiveRowEdges(currSig, cols, candidateCols, currEdge);
+            RecomputeActiveRowEdges(prevSig, cols, activeCols, prevEdge);
+            RecomputeActiveRowEdges(currSig, cols, activeCols, currEdge);
         }
 
         var minOverlap = Math.Clamp(scrollHeight / 6, 16, SignatureColumns);
@@ -243,7 +243,7 @@ public static class ScrollingStitcher
                 scrollTop,
                 overlap,
                 clampRowOutliers: true,
-                activeCols: hasMaskedColumns ? candidateCols : null);
+                activeCols: hasMaskedColumns ? activeCols : null);
 
             if (mad >= topMads[TopCandidateCount - 1])
             {
@@ -275,7 +275,7 @@ public static class ScrollingStitcher
             }
 
             var overlap = scrollHeight - delta;
-            var exactRgb = VerifyFullOverlapRgb(
+            var rgbError = VerifyFullOverlapRgb(
                 previous,
                 current,
                 prevEdge,
@@ -287,21 +287,21 @@ public static class ScrollingStitcher
                 endX,
                 step,
                 cols,
-                hasMaskedColumns ? candidateCols : null);
+                hasMaskedColumns ? activeCols : null);
 
-            if (exactRgb.TrimmedOverallMae > MaxOverallErrorThreshold)
+            if (rgbError.TrimmedOverallMae > MaxOverallErrorThreshold)
             {
                 continue;
             }
 
-            if (exactRgb.HasEdgeErrors && exactRgb.TrimmedEdgeMae > MaxTexturedErrorThreshold)
+            if (rgbError.HasEdgeErrors && rgbError.TrimmedEdgeMae > MaxTexturedErrorThreshold)
             {
                 continue;
             }
 
-            var score = exactRgb.HasEdgeErrors
-                ? exactRgb.TrimmedOverallMae + 0.4 * exactRgb.TrimmedEdgeMae + 0.25 * exactRgb.RobustMean
-                : exactRgb.TrimmedOverallMae + 0.25 * exactRgb.RobustMean + 2.0;
+            var score = rgbError.HasEdgeErrors
+                ? rgbError.TrimmedOverallMae + 0.4 * rgbError.TrimmedEdgeMae + 0.25 * rgbError.RobustMean
+                : rgbError.TrimmedOverallMae + 0.25 * rgbError.RobustMean + 2.0;
 
             if (score < bestScore - 0.05 || (Math.Abs(score - bestScore) <= 0.05 && (bestDelta == 0 || delta < bestDelta)))
             {
@@ -393,7 +393,7 @@ public static class ScrollingStitcher
     {
         var maxBand = Math.Min(height / 4, Math.Max(0, height - topStatic - 32));
         var contiguous = 0;
-        var lastEdgeFromTop = 0;
+        var lastEdgeFromBottom = 0;
 
         for (var yFromBottom = 0; yFromBottom < maxBand; yFromBottom++)
         {
@@ -407,16 +407,16 @@ public static class ScrollingStitcher
             contiguous = yFromBottom + 1;
             if (prevEdge[y] >= RowEdgeThreshold)
             {
-                lastEdgeFromTop = yFromBottom + 1;
+                lastEdgeFromBottom = yFromBottom + 1;
             }
         }
 
-        if (lastEdgeFromTop <= 0)
+        if (lastEdgeFromBottom <= 0)
         {
             return 0;
         }
 
-        return Math.Min(contiguous, lastEdgeFromTop + 8);
+        return Math.Min(contiguous, lastEdgeFromBottom + 8);
     }
 
     private static double ComputeRowSignatureMad(byte[] prevSig, byte[] currSig, int cols, int prevY, int currY)

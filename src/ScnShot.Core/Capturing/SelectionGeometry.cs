@@ -194,14 +194,14 @@ public static class SelectionGeometry
             throw new ArgumentOutOfRangeException(nameof(targetRect), "Target canvas rectangle must have positive width and height.");
         }
 
-        var canvas = new SKBitmap(new SKImageInfo(targetRect.Width, targetRect.Height, SKColorType.Rgba8888, SKAlphaType.Premul));
-        using var skCanvas = new SKCanvas(canvas);
-        skCanvas.Clear(SKColors.Transparent);
+        var result = new SKBitmap(new SKImageInfo(targetRect.Width, targetRect.Height, SKColorType.Rgba8888, SKAlphaType.Premul));
+        using var canvas = new SKCanvas(result);
+        canvas.Clear(SKColors.Transparent);
 
         var offsetX = -targetRect.Left;
         var offsetY = -targetRect.Top;
 
-        skCanvas.DrawBitmap(source, offsetX, offsetY, SKSamplingOptions.Default, null);
-        return canvas;
+        canvas.DrawBitmap(source, offsetX, offsetY, SKSamplingOptions.Default, null);
+        return result;
     }
 }

@@ -251,7 +251,7 @@ public sealed class CropTool : ITool
         // Draw main selection border rectangle
         using (var borderPaint = new SKPaint
         {
-            Color = new SKColor(14, 165, 233), // SelectionOutlineColor
+            Color = new SKColor(14, 165, 233), // sky blue selection outline
             StrokeWidth = 2,
             Style = SKPaintStyle.Stroke,
             IsAntialias = true
@@ -264,7 +264,7 @@ public sealed class CropTool : ITool
         using (var handleFill = new SKPaint { Color = SKColors.White, Style = SKPaintStyle.Fill, IsAntialias = true })
         using (var handleStroke = new SKPaint
         {
-            Color = new SKColor(14, 165, 233), // SelectionOutlineColor
+            Color = new SKColor(14, 165, 233), // sky blue selection outline
             StrokeWidth = 1.5f,
             Style = SKPaintStyle.Stroke,
             IsAntialias = true

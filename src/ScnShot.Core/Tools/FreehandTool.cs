@@ -5,8 +5,8 @@ using ScnShot.Core.Model;
 namespace ScnShot.Core.Tools;
 
 /// <summary>
-/// Freehand uses this class with isMarker off; Highlighter reuses it with
-/// isMarker on (FreehandTool(isMarker: true, ToolType.Highlighter)).
+/// Freehand uses this class with isMarker off; Marker reuses it with
+/// isMarker on (FreehandTool(isMarker: true, ToolType.Marker)).
 /// </summary>
 public sealed class FreehandTool : ITool
 {

@@ -26,11 +26,9 @@ public sealed class LineTool : ITool
     {
         if (_preview == null) return;
 
-        var end = modifiers.HasFlag(ToolModifiers.Shift)
+        _preview.End = modifiers.HasFlag(ToolModifiers.Shift)
             ? ArrowAnnotation.ConstrainTo45Degrees(_startPoint, imagePoint)
             : imagePoint;
-
-        _preview.End = end;
         _preview.Style = context.CurrentStyle;
         context.InvalidateCanvas();
     }
@@ -51,8 +49,7 @@ public sealed class LineTool : ITool
 
         if (lengthPixels >= MinimumLengthPixels)
         {
-            var line = new LineAnnotation(_startPoint, end, context.CurrentStyle);
-            context.CommitNewAnnotation(line);
+            context.CommitNewAnnotation(new LineAnnotation(_startPoint, end, context.CurrentStyle));
         }
 
         context.InvalidateCanvas();

@@ -49,17 +49,16 @@ public sealed class RectangleTool : ITool
     {
         if (_resizingAnnotation is IResizableRectAnnotation resizable)
         {
-            var incremental = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
-            resizable.Rect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, incremental);
+            var delta = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
+            resizable.Rect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, delta);
             context.Document.NotifyChanged();
             context.InvalidateCanvas();
             return;
         }
 
         if (_preview == null) return;
-        var rect = RectangleAnnotation.CreateFromDrag(
+        _preview.Rect = RectangleAnnotation.CreateFromDrag(
             _startPoint, imagePoint, modifiers.HasFlag(ToolModifiers.Shift));
-        _preview.Rect = rect;
         _preview.Style = context.CurrentStyle;
         context.InvalidateCanvas();
     }
@@ -68,8 +67,8 @@ public sealed class RectangleTool : ITool
     {
         if (_resizingAnnotation is IResizableRectAnnotation resizable)
         {
-            var incremental = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
-            var finalRect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, incremental);
+            var delta = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
+            var finalRect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, delta);
             resizable.Rect = finalRect;
 
             var completedAnnotation = _resizingAnnotation;
@@ -94,8 +93,7 @@ public sealed class RectangleTool : ITool
 
         if (rect.Width >= MinimumSizePixels && rect.Height >= MinimumSizePixels)
         {
-            var rectangle = new RectangleAnnotation(rect, context.CurrentStyle);
-            context.CommitNewAnnotation(rectangle);
+            context.CommitNewAnnotation(new RectangleAnnotation(rect, context.CurrentStyle));
         }
 
         context.InvalidateCanvas();

@@ -55,7 +55,7 @@ public sealed class SelectTool : ITool
             else if (existingSelection is IEndpointAnnotation endpoint)
             {
                 var currentControl = (existingSelection as ICurvableEndpointAnnotation)?.CurveHandlePoint;
-                var hit = EndpointHelper.HitTestHandle(endpoint.Start, endpoint.End, imagePoint, tolerance: 9.0f, currentControl);
+                var hit = EndpointHelper.HitTestHandle(endpoint.Start, endpoint.End, imagePoint, tolerance: HandleHitTolerancePixels, currentControl);
                 if (hit != EndpointHandle.None)
                 {
                     _reshapingEndpointAnnotation = existingSelection;
@@ -70,7 +70,7 @@ public sealed class SelectTool : ITool
             }
             else if (existingSelection is TextAnnotation textAnn)
             {
-                var cornerHit = textAnn.HitTestCornerHandle(imagePoint, tolerance: 9.0f);
+                var cornerHit = textAnn.HitTestCornerHandle(imagePoint, tolerance: HandleHitTolerancePixels);
                 if (cornerHit != SelectionHandle.None)
                 {
                     _resizingTextAnnotation = textAnn;
@@ -101,8 +101,8 @@ public sealed class SelectTool : ITool
     {
         if (_resizingRectAnnotation is IResizableRectAnnotation resizable)
         {
-            var incremental = new SKPoint(imagePoint.X - _dragStartImage.X, imagePoint.Y - _dragStartImage.Y);
-            resizable.Rect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeRectHandle, incremental);
+            var totalDelta = new SKPoint(imagePoint.X - _dragStartImage.X, imagePoint.Y - _dragStartImage.Y);
+            resizable.Rect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeRectHandle, totalDelta);
             context.Document.NotifyChanged();
             context.InvalidateCanvas();
             return;
@@ -137,8 +137,8 @@ public sealed class SelectTool : ITool
     {
         if (_resizingRectAnnotation is IResizableRectAnnotation resizable)
         {
-            var incremental = new SKPoint(imagePoint.X - _dragStartImage.X, imagePoint.Y - _dragStartImage.Y);
-            var finalRect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeRectHandle, incremental);
+            var totalDelta = new SKPoint(imagePoint.X - _dragStartImage.X, imagePoint.Y - _dragStartImage.Y);
+            var finalRect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeRectHandle, totalDelta);
             resizable.Rect = finalRect;
 
             var completedAnnotation = _resizingRectAnnotation;

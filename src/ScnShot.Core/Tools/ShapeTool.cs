@@ -57,8 +57,8 @@ public sealed class ShapeTool : ITool
     {
         if (_resizingAnnotation is IResizableRectAnnotation resizable)
         {
-            var incremental = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
-            resizable.Rect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, incremental);
+            var delta = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
+            resizable.Rect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, delta);
             context.Document.NotifyChanged();
             context.InvalidateCanvas();
             return;
@@ -74,8 +74,8 @@ public sealed class ShapeTool : ITool
     {
         if (_resizingAnnotation is IResizableRectAnnotation resizable)
         {
-            var incremental = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
-            var finalRect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, incremental);
+            var delta = new SKPoint(imagePoint.X - _startPoint.X, imagePoint.Y - _startPoint.Y);
+            var finalRect = ResizableRectHelper.ApplyResize(_initialResizeRect, _activeResizeHandle, delta);
             resizable.Rect = finalRect;
 
             var completedAnnotation = _resizingAnnotation;
@@ -99,8 +99,7 @@ public sealed class ShapeTool : ITool
 
         if (rect.Width >= MinimumSizePixels && rect.Height >= MinimumSizePixels)
         {
-            var shape = new ShapeAnnotation(ShapeKind, rect, context.CurrentStyle);
-            context.CommitNewAnnotation(shape);
+            context.CommitNewAnnotation(new ShapeAnnotation(ShapeKind, rect, context.CurrentStyle));
         }
 
         context.InvalidateCanvas();
