@@ -273,7 +273,7 @@ public static class AnnotationSerializer
                 dto.Text ?? string.Empty,
                 style,
                 dto.FontSize,
-                dto.FontFamily ?? "Segoe UI"),
+                dto.FontFamily ?? TextAnnotation.DefaultFontFamily),
 
             "Freehand" => new FreehandAnnotation(UnflattenPoints(dto.Points), style, dto.IsMarker ?? false),
 

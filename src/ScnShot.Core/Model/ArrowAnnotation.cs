@@ -28,7 +28,7 @@ public sealed class ArrowAnnotation : Annotation, ICurvableEndpointAnnotation
     public SKPoint Start { get; set; }
     public SKPoint End { get; set; }
     /// <summary>
-    /// For straight arrows this is a quadratic Bézier control point.
+    /// For single and double arrows this is a quadratic Bézier control point.
     /// For elbow arrows it stores the editable elbow corner.
     /// </summary>
     public SKPoint? ControlPoint { get; set; }
@@ -62,9 +62,9 @@ public sealed class ArrowAnnotation : Annotation, ICurvableEndpointAnnotation
         if (Kind == ArrowKind.Elbow)
         {
             // Elbow arrows are defined by their corner; the default corner lies at (Start.X, End.Y).
-            var straight = new SKPoint(Start.X, End.Y);
-            var deltaX = handlePoint.X - straight.X;
-            var deltaY = handlePoint.Y - straight.Y;
+            var defaultCorner = new SKPoint(Start.X, End.Y);
+            var deltaX = handlePoint.X - defaultCorner.X;
+            var deltaY = handlePoint.Y - defaultCorner.Y;
             var distance = MathF.Sqrt(deltaX * deltaX + deltaY * deltaY);
             // Close to the default corner the control point is cleared so the corner
             // returns to its default; otherwise keep the dragged corner.
@@ -237,17 +237,17 @@ public sealed class ArrowAnnotation : Annotation, ICurvableEndpointAnnotation
         var corner = ElbowCorner;
         var cdx = End.X - corner.X;
         var cdy = End.Y - corner.Y;
-        var cornerHeadLength = MathF.Sqrt(cdx * cdx + cdy * cdy);
-        var headAnchor = cornerHeadLength >= 2f ? corner : Start;
-        var effectiveLength = cornerHeadLength >= 2f
-            ? cornerHeadLength
+        var cornerToEndLength = MathF.Sqrt(cdx * cdx + cdy * cdy);
+        var headAnchor = cornerToEndLength >= 2f ? corner : Start;
+        var effectiveLength = cornerToEndLength >= 2f
+            ? cornerToEndLength
             : MathF.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y));
 
         var (headMidpoint, headWing1, headWing2) = ComputeArrowhead(headAnchor, End, effectiveLength);
 
         using var shaft = new SKPathBuilder();
         shaft.MoveTo(Start);
-        if (cornerHeadLength >= 2f)
+        if (cornerToEndLength >= 2f)
         {
             shaft.LineTo(corner);
         }
@@ -275,14 +275,14 @@ public sealed class ArrowAnnotation : Annotation, ICurvableEndpointAnnotation
         var angle = MathF.Atan2(tangentDy, tangentDx);
         var reductionFactor = Kind == ArrowKind.Double ? 0.42f : 0.85f;
         var headLength = MathF.Min(HeadLength, MathF.Max(fallbackLength, tangentLength) * reductionFactor);
-        var lineMidpoint = new SKPoint(
+        var wing1 = new SKPoint(
             tip.X - headLength * MathF.Cos(angle - HeadHalfAngleRadians),
             tip.Y - headLength * MathF.Sin(angle - HeadHalfAngleRadians));
         var wing2 = new SKPoint(
             tip.X - headLength * MathF.Cos(angle + HeadHalfAngleRadians),
             tip.Y - headLength * MathF.Sin(angle + HeadHalfAngleRadians));
-        var midpoint = new SKPoint((lineMidpoint.X + wing2.X) * 0.5f, (lineMidpoint.Y + wing2.Y) * 0.5f);
-        return (midpoint, lineMidpoint, wing2);
+        var midpoint = new SKPoint((wing1.X + wing2.X) * 0.5f, (wing1.Y + wing2.Y) * 0.5f);
+        return (midpoint, wing1, wing2);
     }
 
     private static void DrawArrowhead(SKCanvas canvas, SKPoint tip, SKPoint wing1, SKPoint wing2, SKPaint paint)

@@ -3,7 +3,7 @@ using SkiaSharp;
 namespace ScnShot.Core.Model;
 
 /// <summary>
-/// 人工当前正在编辑的截图项目（内存级）。
+/// 用户当前正在编辑的截图项目（内存级）。
 /// 持有底图与有序的标注列表，是 Undo/Redo 的数据载体（快照型命令）。
 /// </summary>
 public sealed class CaptureDocument : IDisposable

@@ -22,8 +22,8 @@ public sealed class LineAnnotation : Annotation, ICurvableEndpointAnnotation
     /// <summary>
     /// Quadratic Bezier control point in image coordinates. When null the
     /// line is rendered as a straight segment. When set, the segment is
-    /// rendered as a quadratic Bezier constrained to pass through this point,
-    /// allowing users to bend the line via drag interactions.
+    /// rendered as a quadratic Bezier with this control point; the curve passes
+    /// through CurveHandlePoint (t = 0.5), which users drag to bend the line.
     /// </summary>
     public SKPoint? ControlPoint { get; set; }
 
@@ -61,8 +61,8 @@ public sealed class LineAnnotation : Annotation, ICurvableEndpointAnnotation
         }
 
         // Solve quadratic Bezier for P1 given B(0.5) = handlePoint:
-        // handlePoint = 0.25*P0 + 0.5*P1 + 0.25*P3
-        // P1 = 2*handlePoint - 0.5*P0 - 0.5*P3
+        // handlePoint = 0.25*P0 + 0.5*P1 + 0.25*P2
+        // P1 = 2*handlePoint - 0.5*P0 - 0.5*P2
         ControlPoint = new SKPoint(
             2f * handlePoint.X - 0.5f * Start.X - 0.5f * End.X,
             2f * handlePoint.Y - 0.5f * Start.Y - 0.5f * End.Y);

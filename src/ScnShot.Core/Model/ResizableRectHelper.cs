@@ -63,7 +63,7 @@ public static class ResizableRectHelper
 
         var normalized = RectangleAnnotation.Normalize(new SKRect(left, top, right, bottom));
 
-        // Enforce minimum size by pushing the moving edge
+        // Enforce minimum size by extending the right/bottom edge
         if (normalized.Width < minSize)
         {
             normalized.Right = normalized.Left + minSize;

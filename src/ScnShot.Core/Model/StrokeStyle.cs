@@ -14,7 +14,7 @@ public readonly record struct StrokeStyle(
 {
     public static StrokeStyle Default => new(new SKColor(239, 68, 68), 3.5f, 20f, false, StrokeDashStyle.Solid);
 
-    /// <summary>Curated quick-pick colors shown under the spectrum swatch in the color flyout.</summary>
+    /// <summary>Curated quick-pick colors.</summary>
     public static IReadOnlyList<SKColor> Palette { get; } = new[]
     {
         new SKColor(239, 68, 68),
@@ -27,7 +27,7 @@ public readonly record struct StrokeStyle(
         new SKColor(15, 23, 42),
     };
 
-    /// <summary>Discrete stroke-width presets surfaced as quick-pick chips in the color flyout.</summary>
+    /// <summary>Discrete stroke-width presets.</summary>
     public static IReadOnlyList<float> StrokeWidths { get; } = new[] { 2f, 3.5f, 6f, 10f };
 
     /// <summary>

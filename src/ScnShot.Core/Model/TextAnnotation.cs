@@ -46,7 +46,7 @@ public sealed class TextAnnotation : Annotation
         {
             var lines = SplitLines(Text);
             using var typeface = SKTypeface.FromFamilyName(FontFamily, SKFontStyle.Bold) ?? SKTypeface.Default;
-            using var font = new SKFont(typeface, MathF.Max(8f, FontSize));
+            using var font = new SKFont(typeface, MathF.Max(MinFontSize, FontSize));
             var lineHeight = font.Spacing > 0f ? font.Spacing : FontSize * 1.25f;
             var width = 0f;
             foreach (var line in lines)
@@ -85,7 +85,7 @@ public sealed class TextAnnotation : Annotation
 
         var lines = SplitLines(Text);
         using var typeface = SKTypeface.FromFamilyName(FontFamily, SKFontStyle.Bold) ?? SKTypeface.Default;
-        using var font = new SKFont(typeface, MathF.Max(8f, FontSize))
+        using var font = new SKFont(typeface, MathF.Max(MinFontSize, FontSize))
         {
             Edging = SKFontEdging.Antialias,
             Subpixel = true

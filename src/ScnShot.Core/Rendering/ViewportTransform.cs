@@ -45,8 +45,7 @@ public sealed class ViewportTransform
     public void ZoomAtPoint(float factor, SKPoint viewAnchor)
     {
         var anchorInImage = ViewToImage(viewAnchor);
-        var newZoom = Math.Clamp(Zoom * factor, MinZoom, MaxZoom);
-        Zoom = newZoom;
+        Zoom = Math.Clamp(Zoom * factor, MinZoom, MaxZoom);
         Pan = new SKPoint(
             viewAnchor.X - anchorInImage.X * Zoom,
             viewAnchor.Y - anchorInImage.Y * Zoom);
