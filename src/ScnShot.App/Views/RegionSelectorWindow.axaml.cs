@@ -236,7 +236,7 @@ public partial class RegionSelectorWindow : Window
                 return true;
             }
 
-            if (_hasSelection && SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
+            if (_hasSelection && SelectionGeometry.MeetsMinimumSize(_currentSelection))
             {
                 if (e.Key == Key.Enter)
                 {
@@ -331,7 +331,7 @@ public partial class RegionSelectorWindow : Window
 
                 DrawDimensionBadge(context, bounds, selDip, label);
 
-                if (_dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
+                if (_dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection))
                 {
                     DrawActionToolbar(context, bounds, selDip);
                     return;
@@ -412,7 +412,7 @@ public partial class RegionSelectorWindow : Window
             _cursorDip = pos;
 
             // Toolbar buttons
-            if (_hasSelection && _dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
+            if (_hasSelection && _dragMode == DragMode.None && SelectionGeometry.MeetsMinimumSize(_currentSelection))
             {
                 if (_confirmButtonDipRect.Contains(pos))
                 {
@@ -455,7 +455,7 @@ public partial class RegionSelectorWindow : Window
                 // Double click anywhere on selection bounds confirms (quick open)
                 if (e.ClickCount >= 2 &&
                     (handle == SelectionHandle.Move || selDip.Contains(pos)) &&
-                    SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
+                    SelectionGeometry.MeetsMinimumSize(_currentSelection))
                 {
                     _onConfirmed(new RegionSelectionResult(_currentSelection, RegionCaptureAction.Edit));
                     return;
@@ -587,9 +587,9 @@ public partial class RegionSelectorWindow : Window
             _activeHandle = SelectionHandle.None;
             e.Pointer.Capture(null);
 
-            if (!SelectionGeometry.MeetsMinimumSize(_currentSelection, SelectionGeometry.DefaultMinimumSelectionSize))
+            if (!SelectionGeometry.MeetsMinimumSize(_currentSelection))
             {
-                if (_hoveredWindow is SKRectI hoverWin && SelectionGeometry.MeetsMinimumSize(hoverWin, SelectionGeometry.DefaultMinimumSelectionSize))
+                if (_hoveredWindow is SKRectI hoverWin && SelectionGeometry.MeetsMinimumSize(hoverWin))
                 {
                     _currentSelection = hoverWin;
                     _hasSelection = true;
