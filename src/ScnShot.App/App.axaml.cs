@@ -51,6 +51,7 @@ public partial class App : Application
     private EventWaitHandle? _activateEvent;
     private RegisteredWaitHandle? _activateWaitRegistration;
     private bool _restoreEditorOnCancel;
+    private bool _captureFlowActive;
 
     public override void Initialize()
     {
@@ -239,13 +240,14 @@ public partial class App : Application
                 }
             }
 
-            if (_captureOrchestrator is null || _captureOrchestrator.IsCaptureActive)
+            if (_captureOrchestrator is null || _captureOrchestrator.IsCaptureActive || _captureFlowActive)
             {
                 return;
             }
 
             try
             {
+                _captureFlowActive = true;
                 _restoreEditorOnCancel = false;
                 if (_activeEditorWindow is { IsVisible: true })
                 {
@@ -274,6 +276,10 @@ public partial class App : Application
             {
                 AppLogger.Error("Error during region capture flow.", ex);
                 OnCaptureCancelled();
+            }
+            finally
+            {
+                _captureFlowActive = false;
             }
         });
     }

@@ -153,6 +153,7 @@ public sealed class CaptureTests : IDisposable
         Assert.Equal((100, 80), (Editor().Document.Width, Editor().Document.Height));
         AssertSamePixels(_desktop.Page, Editor().Document.Image, 200, 150);
 
+        AppHarness.Call("StartCaptureFlow", 0);
         selector = StartCapture();
         Assert.False(editorWindow.IsVisible);
         Key(selector, Avalonia.Input.Key.Escape);
