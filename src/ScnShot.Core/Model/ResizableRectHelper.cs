@@ -63,15 +63,29 @@ public static class ResizableRectHelper
 
         var normalized = RectangleAnnotation.Normalize(new SKRect(left, top, right, bottom));
 
-        // Enforce minimum size by extending the right/bottom edge
+        // Enforce minimum size by moving the dragged edge, so the fixed opposite edge stays put
         if (normalized.Width < minSize)
         {
-            normalized.Right = normalized.Left + minSize;
+            if (handle is SelectionHandle.TopLeft or SelectionHandle.BottomLeft or SelectionHandle.Left ? left <= right : right < left)
+            {
+                normalized.Left = normalized.Right - minSize;
+            }
+            else
+            {
+                normalized.Right = normalized.Left + minSize;
+            }
         }
 
         if (normalized.Height < minSize)
         {
-            normalized.Bottom = normalized.Top + minSize;
+            if (handle is SelectionHandle.TopLeft or SelectionHandle.TopRight or SelectionHandle.Top ? top <= bottom : bottom < top)
+            {
+                normalized.Top = normalized.Bottom - minSize;
+            }
+            else
+            {
+                normalized.Bottom = normalized.Top + minSize;
+            }
         }
 
         return normalized;

@@ -142,6 +142,23 @@ public class CropAndToolTests
     }
 
     [Fact]
+    public void SelectTool_handle_drag_resizes_and_a_squashed_rect_keeps_its_fixed_edge()
+    {
+        using var doc = Pixels.SolidDocument(200, 200, SKColors.White);
+        var rect = new RectangleAnnotation(new SKRect(40, 40, 100, 80), Red);
+        doc.AddAnnotation(rect);
+        doc.SelectedAnnotation = rect;
+        var tool = new SelectTool();
+        var context = Pixels.Context(doc, []);
+
+        Drag(tool, context, new SKPoint(100, 80), new SKPoint(120, 90));
+        Assert.Equal(new SKRect(40, 40, 120, 90), rect.Rect);
+
+        Drag(tool, context, new SKPoint(40, 40), new SKPoint(118, 89));
+        Assert.Equal(new SKRect(120 - ResizableRectHelper.MinimumSize, 90 - ResizableRectHelper.MinimumSize, 120, 90), rect.Rect);
+    }
+
+    [Fact]
     public void ArrowTool_drag_commits_arrow_of_its_kind_with_current_style()
     {
         using var doc = Pixels.SolidDocument(200, 200, SKColors.White);
