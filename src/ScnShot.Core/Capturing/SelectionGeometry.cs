@@ -87,7 +87,9 @@ public static class SelectionGeometry
 
         if (right - left < minSize)
         {
-            if (right + minSize <= maxWidth)
+            // The edge opposite the dragged one stays put while there is room left of it.
+            var rightEdgeFixed = right >= minSize && right == (handle is SelectionHandle.TopLeft or SelectionHandle.Left or SelectionHandle.BottomLeft ? initialSelection.Right : initialSelection.Left);
+            if (right + minSize <= maxWidth && !rightEdgeFixed)
             {
                 right = left + minSize;
             }
@@ -99,7 +101,8 @@ public static class SelectionGeometry
 
         if (bottom - top < minSize)
         {
-            if (bottom + minSize <= maxHeight)
+            var bottomEdgeFixed = bottom >= minSize && bottom == (handle is SelectionHandle.TopLeft or SelectionHandle.Top or SelectionHandle.TopRight ? initialSelection.Bottom : initialSelection.Top);
+            if (bottom + minSize <= maxHeight && !bottomEdgeFixed)
             {
                 bottom = top + minSize;
             }

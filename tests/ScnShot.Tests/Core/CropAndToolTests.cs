@@ -139,6 +139,7 @@ public class CropAndToolTests
         var squashed = SelectionGeometry.ApplyHandleDrag(start, SelectionHandle.Left, 39, 0, 100, 80);
         Assert.Equal(SelectionGeometry.DefaultMinimumSelectionSize, squashed.Width);
         Assert.True(SelectionGeometry.MeetsMinimumSize(squashed));
+        Assert.Equal(start.Right, squashed.Right);
     }
 
     [Fact]
